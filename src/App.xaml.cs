@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace VBotScanDevice
+{
+    public partial class App : Application
+    {
+    }
+}
