@@ -40,8 +40,8 @@ namespace VBotScanDevice
             // The first two columns in both grids are IP and name, so they stay visible when
             // scrolling horizontally.
             ServerGrid.FrozenColumnCount = 2; ClientGrid.FrozenColumnCount = 2;
-            MdnsOnlyBox.IsChecked = false; DataContext = this; LoadNetworks();
-            ServerPortsBox.Text = settings.ServerPorts; ClientPortsBox.Text = settings.ClientPorts; SubnetBox.Text = settings.Subnet;
+            MdnsOnlyBox.IsChecked = false; DataContext = this;
+            ServerPortsBox.Text = settings.ServerPorts; ClientPortsBox.Text = settings.ClientPorts; SubnetBox.Text = settings.Subnet; LoadNetworks();
             LanguageBox.SelectedIndex = settings.Language == "en" ? 1 : 0;
             if (settings.WindowWidth > 0) Width = Math.Max(MinWidth, settings.WindowWidth);
             if (settings.WindowHeight > 0) Height = Math.Max(MinHeight, settings.WindowHeight);

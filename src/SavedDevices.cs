@@ -19,16 +19,15 @@ namespace VBotScanDevice
         string LastSeen { get; set; }
     }
 
-    public sealed class ServerDevice : ISavedDevice
+    /// <summary>
+    /// What a server row and a client row share: identity, what the user set and the scan state.
+    /// </summary>
+    public abstract class SavedDevice : ISavedDevice
     {
         public int Number { get; set; }
         public string DeviceId { get; set; } = "";
         public string IP { get; set; } = "";
         public int Port { get; set; }
-        public string UserName { get; set; } = "";
-        public string ProjectName { get; set; } = "";
-        public string ProgramReleaseDate { get; set; } = "";
-        public string InterfaceReleaseDate { get; set; } = "";
         public string DetectionSource { get; set; } = "";
         public string Status { get; set; } = "";
         public string RawJson { get; set; } = "";
@@ -38,12 +37,16 @@ namespace VBotScanDevice
         public string LastSeen { get; set; } = "";
     }
 
-    public sealed class ClientDevice : ISavedDevice
+    public sealed class ServerDevice : SavedDevice
     {
-        public int Number { get; set; }
-        public string DeviceId { get; set; } = "";
-        public string IP { get; set; } = "";
-        public int Port { get; set; }
+        public string UserName { get; set; } = "";
+        public string ProjectName { get; set; } = "";
+        public string ProgramReleaseDate { get; set; } = "";
+        public string InterfaceReleaseDate { get; set; } = "";
+    }
+
+    public sealed class ClientDevice : SavedDevice
+    {
         public string ClientName { get; set; } = "";
         public string Version { get; set; } = "";
         public string ChipModel { get; set; } = "";
@@ -52,13 +55,6 @@ namespace VBotScanDevice
         public bool WebSocketConnected { get; set; }
         // An HTTP hit never sets this; only rows known from mDNS alone set it false.
         public bool ApiConfirmed { get; set; } = true;
-        public string DetectionSource { get; set; } = "";
-        public string Status { get; set; } = "";
-        public string RawJson { get; set; } = "";
-        public string Alias { get; set; } = "";
-        public bool Favorite { get; set; }
-        public bool SeenInScan { get; set; }
-        public string LastSeen { get; set; } = "";
     }
 
     /// <summary>
