@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
@@ -55,8 +56,7 @@ namespace VBotScanDevice
             byte[] plain = Encoding.UTF8.GetBytes(text);
             if (key == null) return plain;
             byte[] nonce = new byte[12];
-            BitConverter.TryWriteBytes(nonce.AsSpan(0, 8), ++counter);
-            if (!BitConverter.IsLittleEndian) Array.Reverse(nonce, 0, 8);
+            BinaryPrimitives.WriteUInt64LittleEndian(nonce, ++counter);
             clientId.CopyTo(nonce, 8);
             return nonce.Concat(Crypt(nonce, plain, true)).ToArray();
         }
