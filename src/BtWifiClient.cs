@@ -101,6 +101,9 @@ namespace VBotScanDevice
             // cancellation.
             try { await Task.Delay(5000, token); }
             finally { watcher.Stop(); }
+            // A watcher that stopped early on its own (radio off, access denied) fails the scan
+            // rather than returning a partial list.
+            if (scanError != BluetoothError.Success) throw new InvalidOperationException(BtWifiProtocol.Text("Quét Bluetooth", "Bluetooth scan") + ": " + scanError);
             // Results are sorted strongest signal first.
             lock (gate) return found.Values.OrderByDescending(p => p.Rssi).ToList();
         }

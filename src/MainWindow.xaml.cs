@@ -99,6 +99,7 @@ namespace VBotScanDevice
                         MdnsTabHost.Content = mdnsBrowserControl;
                         Closed += (_, _) => mdnsBrowserControl?.Dispose();
                     }
+                    mdnsBrowserControl.SetActive(true);
                 }
                 catch (Exception ex) { MessageBox.Show(this, ex.Message, L("Không mở được mDNS", "Cannot open mDNS"), MessageBoxButton.OK, MessageBoxImage.Warning); }
             }
@@ -710,19 +711,23 @@ namespace VBotScanDevice
             };
             if (dialog.ShowDialog(this) == true)
             {
-                if (dialog.FilterIndex == 1)
+                try
                 {
-                    string json = JsonSerializer.Serialize(new { servers = Servers, clients = Clients }, new JsonSerializerOptions { WriteIndented = true });
-                    // FilterIndex starts at 1, so 1 means JSON. The file name's extension is
-                    // forced to match the chosen format.
-                    File.WriteAllText(Path.ChangeExtension(dialog.FileName, ".json"), json);
+                    if (dialog.FilterIndex == 1)
+                    {
+                        string json = JsonSerializer.Serialize(new { servers = Servers, clients = Clients }, new JsonSerializerOptions { WriteIndented = true });
+                        // FilterIndex starts at 1, so 1 means JSON. The file name's extension is
+                        // forced to match the chosen format.
+                        File.WriteAllText(Path.ChangeExtension(dialog.FileName, ".json"), json);
+                    }
+                    else
+                    {
+                        // The UTF-8 byte order mark helps spreadsheet programs read the Vietnamese
+                        // text correctly.
+                        File.WriteAllText(Path.ChangeExtension(dialog.FileName, ".csv"), BuildCsv(), new UTF8Encoding(true));
+                    }
                 }
-                else
-                {
-                    // The UTF-8 byte order mark helps spreadsheet programs read the Vietnamese
-                    // text correctly.
-                    File.WriteAllText(Path.ChangeExtension(dialog.FileName, ".csv"), BuildCsv(), new UTF8Encoding(true));
-                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { MessageBox.Show(this, ex.Message, L("Không xuất được dữ liệu", "Cannot export data"), MessageBoxButton.OK, MessageBoxImage.Warning); }
             }
         }
         /// <summary>

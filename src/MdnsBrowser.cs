@@ -123,7 +123,11 @@ namespace VBotScanDevice
                                     // Each name is sent at most twice over the whole scan, so
                                     // repeat rounds only reach newly learned names.
                                     if (sent >= 2) continue;
-                                    byte[] packet = Query(query.Key, query.Value);
+                                    // A name learned from a peer may not encode (the root name, or a
+                                    // label past 63 bytes), so it is skipped, not fatal to the scan.
+                                    byte[] packet;
+                                    try { packet = Query(query.Key, query.Value); }
+                                    catch (FormatException) { continue; }
                                     await socket.SendAsync(packet, packet.Length, destination);
                                     queried[query.Key] = sent + 1;
                                 }
