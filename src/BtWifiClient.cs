@@ -60,8 +60,8 @@ namespace VBotScanDevice
             // Only advertisements listing the BTwifiSet service reach the handler. The handler
             // also checks the UUID itself before adding a new entry.
             watcher.AdvertisementFilter.Advertisement.ServiceUuids.Add(BtWifiProtocol.ServiceId);
-            var died = await BluetoothAdapter.GetDefaultAsync();
-            Radio? radio = died == null ? null : await died.GetRadioAsync();
+            var adapter = await BluetoothAdapter.GetDefaultAsync();
+            Radio? radio = adapter == null ? null : await adapter.GetRadioAsync();
             // A radio that is switched off is turned on, followed by a short pause before scanning
             // begins.
             if (radio is { State: RadioState.Off })
