@@ -42,11 +42,12 @@ namespace VBotScanDevice {
         readonly TextBox visibleWifiPassword = new TextBox();
         readonly Button passwordEye = new Button();
         readonly List<Button> updateButtons = new List<Button>();
+        readonly TextBlock updateHint = new TextBlock();
         /// <summary>
         /// Null means the speaker's Internet is unknown or not checked since the last connect, so
         /// the update buttons stay disabled until a check returns true.
         /// </summary>
-        readonly TextBlock updateHint = new TextBlock();bool? internetAvailable;
+        bool? internetAvailable;
         readonly PasswordBox blePassword = new PasswordBox();
         readonly CheckBox saved = new CheckBox();
         readonly TextBlock state = new TextBlock();
@@ -85,7 +86,8 @@ namespace VBotScanDevice {
         /// selecting suppresses the IsSelected handlers while the code changes selection itself.
         /// connectedAddress is null whenever no verified BTwifiSet link exists.
         /// </summary>
-        bool active, selecting, busy, closed;ulong? connectedAddress;
+        bool active, selecting, busy, closed;
+        ulong? connectedAddress;
         string connectedName = "";
         readonly ComboBox diagnostic = new ComboBox();
         readonly ComboBox serviceChoice = new ComboBox();
@@ -569,8 +571,8 @@ namespace VBotScanDevice {
             foreach (string command in new[] { "infoIP", "infoMac" }) {
                 // Every information reply carries a 5-character prefix before the JSON, which is
                 // stripped here.
-                string response = await client.InformationAsync(command, Token); string raw = response.Substring(5);
-                using (JsonDocument parsed = JsonDocument.Parse(raw)) {
+                string response = await client.InformationAsync(command, Token);
+                using (JsonDocument parsed = JsonDocument.Parse(response.Substring(5))) {
                     information.AppendText(command + Environment.NewLine + JsonSerializer.Serialize(parsed.RootElement, new JsonSerializerOptions { WriteIndented = true }) + Environment.NewLine);
                     if (command == "infoIP") FindWebAddress(parsed.RootElement); }
             }
@@ -612,7 +614,7 @@ namespace VBotScanDevice {
             return Task.CompletedTask;
         }
         async Task ForgetNetwork() {
-            RequireConnection(); object selected = wifiGrid.SelectedItem; BleWifiNetwork item = selected as BleWifiNetwork;
+            RequireConnection(); BleWifiNetwork item = wifiGrid.SelectedItem as BleWifiNetwork;
             // Only saved networks can be forgotten. The user must confirm before anything is sent.
             if (item == null || !item.Saved) throw new InvalidOperationException(T("Chọn mạng Wi-Fi đã lưu để xóa.", "Select a saved Wi-Fi network to forget."));
             if (MessageBox.Show(Window.GetWindow(this), T("Xóa thông tin Wi-Fi đã lưu cho ", "Forget saved Wi-Fi for ") + item.Ssid + "?", panelTitle, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
